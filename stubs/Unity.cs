@@ -83,8 +83,8 @@ public class Component : Object
 
     public T GetComponent<T>() where T : class => gameObject.GetComponent<T>();
 
-    public T GetComponentInChildren<T>(bool includeInactive) where T : class => GetComponent<T>() ??
-        transform.children.Select(c => c.GetComponentInChildren<T>(includeInactive)).FirstOrDefault(f => f != null);
+    public T GetComponentInChildren<T>(bool includeInactive) where T : class => GetComponent<T>() ?? transform
+        .children.Select(c => c.GetComponentInChildren<T>(includeInactive)).FirstOrDefault(f => f != null);
 
     public T GetComponentInParent<T>() where T : class =>
         GetComponent<T>() ?? transform.parent?.GetComponentInParent<T>();
@@ -130,7 +130,8 @@ public static class Engine
     {
         time += seconds;
         foreach (var behaviour in Due(starting, _ => true)) if (behaviour != null) behaviour.Call("Start");
-        foreach (var (_, owner, routine) in Due(routines, r => r.at <= time)) if (owner != null) Resume(owner, routine);
+        foreach (var (_, owner, routine) in Due(routines, r => r.at <= time))
+            if (owner != null) Resume(owner, routine);
         foreach (var (_, obj) in Due(later, d => d.at <= time)) Object.Destroy(obj);
     }
 
@@ -141,7 +142,7 @@ public static class Engine
         return taken;
     }
 
-    // Runs the coroutine to its next yield; a WaitForSeconds delays its wake-up, anything else waits a frame.
+    // Runs the coroutine to its next yield; it wakes after a WaitForSeconds, else the next frame.
     internal static void Resume(MonoBehaviour owner, IEnumerator routine)
     {
         if (routine.MoveNext())
@@ -187,7 +188,8 @@ public class AudioClip : Object
     public float length => (float)samples.Length / channels / frequency;
 
     public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-        new() { name = name, samples = new float[lengthSamples * channels], channels = channels, frequency = frequency };
+        new() { name = name, samples = new float[lengthSamples * channels], channels = channels,
+            frequency = frequency };
 
     public void SetData(float[] data, int offsetSamples) => data.CopyTo(samples, offsetSamples * channels);
 }

@@ -21,7 +21,8 @@ public sealed class PluginTests : IDisposable
 
     public void Dispose()
     {
-        foreach (var component in GameObject.FindObjectsOfType<Component>(true)) GameObject.Destroy(component.gameObject);
+        foreach (var component in GameObject.FindObjectsOfType<Component>(true))
+            GameObject.Destroy(component.gameObject);
     }
 
     private void StartPlugin() => loader.AddComponent<CalbeNorPlugin>();
